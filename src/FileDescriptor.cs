@@ -1,0 +1,8 @@
+namespace ALBELOR.Updater;
+
+public record FileDescriptor
+(
+    string Path,
+    string MD5Hash,
+    long Length
+);

@@ -1,0 +1,54 @@
+//A stand-in for the update server, which can't be had here: it serves the files under a folder
+//to the updater, with their list for ?ListFiles.
+namespace ALBELOR.Updater;
+
+using System.Net;
+
+using Newtonsoft.Json;
+
+public static class UpdateServer
+{
+    //http://127.0.0.1:PORT/ FOLDER
+    public static void Main(string[] args)
+    {
+        Serve(args[0], args[1]);
+        Thread.Sleep(Timeout.Infinite);
+    }
+
+    //starts listening on prefix and answers on a background thread until the process ends
+    public static void Serve(string prefix, string folder)
+    {
+        var listener = new HttpListener();
+        listener.Prefixes.Add(prefix);
+        listener.Start();
+
+        var basePath = new Uri(prefix).AbsolutePath;
+        new Thread(() =>
+        {
+            while (true)
+                Answer(listener.GetContext(), basePath, folder);
+        }) { IsBackground = true }.Start();
+    }
+
+    static void Answer(HttpListenerContext context, string basePath, string folder)
+    {
+        var response = context.Response;
+        if (context.Request.Url!.Query == "?ListFiles")
+        {
+            var files = Directory.GetFiles(folder, "*", SearchOption.AllDirectories)
+                .Select(f => new FileDescriptor(Path.GetRelativePath(folder, f).Replace('\\', '/'), MD5Tools.GetMD5Hash(f), new FileInfo(f).Length));
+            response.Close(System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(files)), false);
+        }
+        else
+        {
+            var filePath = Path.Combine(folder, WebUtility.UrlDecode(context.Request.Url.AbsolutePath.Substring(basePath.Length)));
+            if (File.Exists(filePath))
+                response.Close(File.ReadAllBytes(filePath), false);
+            else
+            {
+                response.StatusCode = 404;
+                response.Close();
+            }
+        }
+    }
+}
