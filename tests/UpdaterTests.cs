@@ -1,5 +1,6 @@
 namespace ALBELOR.Updater.Tests;
 
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 
@@ -20,13 +21,13 @@ public class UpdaterTests
 
     string Read(string path) => File.ReadAllText(Path.Combine(program, path));
 
-    string Serve()
+    string Serve(string? user = null, string? pwd = null)
     {
         var socket = new TcpListener(IPAddress.Loopback, 0);
         socket.Start();
         var url = $"http://127.0.0.1:{((IPEndPoint)socket.LocalEndpoint).Port}/";
         socket.Stop();
-        UpdateServer.Serve(url, served);
+        UpdateServer.Serve(url, served, user, pwd);
         return url;
     }
 
@@ -48,5 +49,57 @@ public class UpdaterTests
         Assert.Equal("added", Read("sub dir/missing.txt"));
         Assert.Equal(written, File.GetLastWriteTime(Path.Combine(program, "current.txt")));
         Assert.Equal("mine", Read("unlisted.txt"));
+    }
+
+    [Theory]
+    [InlineData("u:p@", null, null)]
+    [InlineData("", "u", "p")]
+    [InlineData("", "u", "wrong")]
+    public void LogsInWithCredentialsFromUrlOrArguments(string userInfo, string? user, string? pwd)
+    {
+        Write(served, "file.txt", "data");
+        var url = Serve("u", "p").Replace("//", "//" + userInfo);
+        string[] args = user == null ? [url, program] : [url, program, user, pwd!];
+
+        if (pwd == "wrong")
+        {
+            Assert.Contains("401", Assert.Throws<HttpRequestException>(() => Program.Main(args)).Message);
+            Assert.Empty(Directory.GetFiles(program));
+        }
+        else
+        {
+            Program.Main(args);
+            Assert.Equal("data", Read("file.txt"));
+        }
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task WaitsForProcessRunningFromProgramFolder(bool servedFileChangesMeanwhile)
+    {
+        var name = Guid.NewGuid() + ".txt";
+        Write(served, name, "new");
+        Write(program, name, "old");
+        File.Copy("/bin/sleep", Path.Combine(program, "sleep"));
+        using var running = Process.Start(Path.Combine(program, "sleep"), "3");
+        var url = Serve();
+
+        var update = Task.Run(() => Program.Main([url, "--wait", program]));
+
+        if (servedFileChangesMeanwhile)
+        {
+            await Task.Delay(1500);
+            Write(served, name, "newer");
+            Assert.Contains("md5 hash error", (await Assert.ThrowsAsync<Exception>(() => update)).Message);
+            Assert.Equal("old", Read(name));
+            Assert.Equal("newer", File.ReadAllText(Path.Combine(Path.GetTempPath(), name)));
+        }
+        else
+        {
+            await update;
+            Assert.True(running.HasExited);
+            Assert.Equal("new", Read(name));
+        }
     }
 }
