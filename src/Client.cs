@@ -136,7 +136,7 @@ public class Client
             catch
             {
             }
-            if (processPath != null && processPath.StartsWith(baseDir, StringComparison.InvariantCultureIgnoreCase))
+            if (processPath != null && p.Id != Environment.ProcessId && processPath.StartsWith(baseDir, StringComparison.InvariantCultureIgnoreCase))
                 yield return p;
         }
     }

@@ -102,4 +102,18 @@ public class UpdaterTests
             Assert.Equal("new", Read(name));
         }
     }
+
+    [Fact]
+    public void WaitSkipsTheUpdatersOwnProcessInProgramFolder()
+    {
+        Write(served, "file.txt", "data");
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+            File.Copy(file, Path.Combine(program, Path.GetFileName(file)));
+        using var updater = Process.Start(Path.Combine(program, "Updater"), [Serve(), program, "--wait"]);
+
+        var exited = updater.WaitForExit(20000);
+        updater.Kill();
+        Assert.True(exited);
+        Assert.Equal("data", Read("file.txt"));
+    }
 }
