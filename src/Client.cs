@@ -126,18 +126,26 @@ public class Client
             baseDir += Path.DirectorySeparatorChar;
 
         var processes = Process.GetProcesses();
-        foreach (var p in processes)
+        try
         {
-            string? processPath = null;
-            try
+            foreach (var p in processes)
             {
-                processPath = p.MainModule?.FileName;
+                string? processPath = null;
+                try
+                {
+                    processPath = p.MainModule?.FileName;
+                }
+                catch
+                {
+                }
+                if (processPath != null && p.Id != Environment.ProcessId && processPath.StartsWith(baseDir, StringComparison.InvariantCultureIgnoreCase))
+                    yield return p;
             }
-            catch
-            {
-            }
-            if (processPath != null && p.Id != Environment.ProcessId && processPath.StartsWith(baseDir, StringComparison.InvariantCultureIgnoreCase))
-                yield return p;
+        }
+        finally
+        {
+            foreach (var p in processes)
+                p.Dispose();
         }
     }
 
