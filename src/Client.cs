@@ -100,8 +100,7 @@ public class Client
 
     static byte[] DownloadFileFromUrl(string downloadUrl, string? info = null)
     {
-        var fileContent = HttpClient.GetByteArrayAsync(downloadUrl).GetAwaiter().GetResult();
-        return fileContent;
+        return HttpClient.GetByteArrayAsync(downloadUrl).GetAwaiter().GetResult();
     }
 
 
